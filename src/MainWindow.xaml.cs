@@ -16,7 +16,7 @@ namespace Updater
 {
     public partial class MainWindow : Window
     {
-        private static string appName;
+        public static string appName;
         private static string exeName;
         private static string hashURL;
         private static string path;
