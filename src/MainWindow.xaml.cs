@@ -227,7 +227,7 @@ namespace Updater
                     using (HttpResponseMessage headResponse = await downloadClient.GetAsync(serverFileURL, HttpCompletionOption.ResponseHeadersRead, cts.Token))
                     {
                         headResponse.EnsureSuccessStatusCode();
-                        long totalBytes = headResponse.Content.Headers.ContentLength ?? 1;
+                        long totalBytes = headResponse.Content.Headers.ContentLength ?? 0;
                         
                         string displayName = retryCount > 0 ? $"{fileName} (pokus {retryCount + 1}/{maxDownloadRetries})" : fileName;
                         
@@ -258,7 +258,7 @@ namespace Updater
                                     totalBytesRead += bytesRead;
                                     lastProgressTime = DateTime.Now;
                                     
-                                    double fileProgressPercentage = ((double)totalBytesRead / totalBytes) * 100.0;
+                                    double fileProgressPercentage = totalBytes > 0 ? ((double)totalBytesRead / totalBytes) * 100.0 : 0;
                                     
                                     await window.Dispatcher.InvokeAsync(() =>
                                     {
@@ -382,12 +382,14 @@ namespace Updater
                 if (string.IsNullOrWhiteSpace(hashFileContent))
                 {
                     Application.Current.Shutdown();
+                    return;
                 }
 
                 List<AppFileInfo> serverFiles = ParseHashFile(hashFileContent);
                 if (serverFiles.Count == 0)
                 {
                     Application.Current.Shutdown();
+                    return;
                 }
 
                 if (window != null)
