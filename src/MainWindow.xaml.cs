@@ -31,7 +31,7 @@ namespace Updater
         {
             Hide();
 
-            window = this!;
+            window = this;
 
             appName = "ElneLia";
             exeName = "flutter_app_my_gym.exe";
