@@ -302,7 +302,7 @@ namespace Updater
         {
             if (System.IO.File.Exists(exePath))
             {
-                goToGame();
+                StartApp();
             }
             else
             {
@@ -443,7 +443,7 @@ namespace Updater
                         await Task.Delay(1000);
                     }
                     
-                    goToGame();
+                    StartApp();
                 }
                 else
                 {
@@ -559,7 +559,7 @@ namespace Updater
                 });
                 
                 await Task.Delay(1500);
-                goToGame();
+                StartApp();
             }
             catch (Exception ex)
             {
@@ -610,7 +610,7 @@ namespace Updater
             }
         }
 
-        private static void goToGame()
+        private static void StartApp()
         {
             var runningProcesses = GetRunningAppProcesses();
             if (runningProcesses.Length > 0)
